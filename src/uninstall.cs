@@ -31,10 +31,10 @@ internal class Program
 
             // GetCommandLineArgs lists the program path first, so Skip(1) forwards only the
             // caller's options after "/x <product code>".
-            var uninstallArgs = $"/x {upgradeCode} " +
-                                string.Join(" ", Environment.GetCommandLineArgs().Skip(1)); // will not pass the current process' dll path
+            var uninstallArgs = new[] { "/x", upgradeCode }
+                                .Concat(Environment.GetCommandLineArgs().Skip(1)).ToList(); // will not pass the current process' dll path
 
-            Tracer.Trace($"UninstallApp.Main : running uninstall [msiexec {uninstallArgs}]");
+            Tracer.Trace($"UninstallApp.Main : running uninstall [msiexec {string.Join(" ", uninstallArgs)}]");
             var process = Process.Start("msiexec.exe", uninstallArgs);
             Tracer.Trace($"UninstallApp.Main : started the process id [{process.Id}], name [{process.ProcessName}]");
 

@@ -13,7 +13,7 @@ public class UninstallTests
     {
         var list = Path.GetTempFileName();
         File.WriteAllText(list, products + "\n");
-        var start = new ProcessStartInfo("dotnet", $"{Path.Combine(AppContext.BaseDirectory, "uninstall.dll")} /qn /norestart")
+        var start = new ProcessStartInfo("dotnet", $"{Path.Combine(AppContext.BaseDirectory, "uninstall.dll")} /qn /l*v \"my logs/remove.log\"")
         {
             RedirectStandardOutput = true,
             RedirectStandardError = true,
@@ -40,7 +40,7 @@ public class UninstallTests
 
         Assert.Equal(0, exit);
         Assert.Contains("of product [Zalbevan App]", output);
-        Assert.Contains("msiexec.exe /x {3C1D9A52-7E4B-4F08-9A61-D2B5E8F04C17} /qn /norestart", output);
+        Assert.Contains("msiexec.exe [/x] [{3C1D9A52-7E4B-4F08-9A61-D2B5E8F04C17}] [/qn] [/l*v] [my logs/remove.log]", output);
     }
 
     [Fact]
