@@ -17,21 +17,20 @@ internal class Program
     {
         try
         {
-            // Despite its name, this variable holds the product code found for the upgrade code,
-            // and it is null when the lookup fails or nothing is related.
-            var upgradeCode = MsiProductLookup.GetFirstProductCode("{76FBED63-0171-4028-B2E6-C4004F5825AB}");
-            if (String.IsNullOrEmpty(upgradeCode))
+            // The product code found for the upgrade code, null when the lookup fails or nothing is related.
+            var productCode = MsiProductLookup.GetFirstProductCode("{76FBED63-0171-4028-B2E6-C4004F5825AB}");
+            if (String.IsNullOrEmpty(productCode))
             {
                 Tracer.Trace("UninstallApp.Main : haven't found the latest version of Zalbevan App was not installed - this is the first install of this version");
                 return 1;
             }
 
-            var productName = MsiProductLookup.GetProductInfo(upgradeCode, "ProductName");
-            Tracer.Trace($"UninstallApp.Main : having found upgrade code [{upgradeCode}] of product [{productName}]");
+            var productName = MsiProductLookup.GetProductInfo(productCode, "ProductName");
+            Tracer.Trace($"UninstallApp.Main : having found upgrade code [{productCode}] of product [{productName}]");
 
             // GetCommandLineArgs lists the program path first, so Skip(1) forwards only the
             // caller's options after "/x <product code>".
-            var uninstallArgs = new[] { "/x", upgradeCode }
+            var uninstallArgs = new[] { "/x", productCode }
                                 .Concat(Environment.GetCommandLineArgs().Skip(1)).ToList(); // will not pass the current process' dll path
 
             Tracer.Trace($"UninstallApp.Main : running uninstall [msiexec {string.Join(" ", uninstallArgs)}]");
